@@ -66,6 +66,7 @@ public static class KeyframeExtractor
 
     private static void Log(string message)
     {
+        System.Diagnostics.Trace.WriteLine("KeyframeExtractor: " + message);
     }
 
     private static byte[] Read(FileStream stream, long offset, int count)

@@ -51,6 +51,18 @@ namespace DalleRia
         public Recording Copy() => (Recording)MemberwiseClone();
     }
 
+    /// <summary>Where a recording stands. Travels as a camel-case string ("scheduled", "waiting", ...).</summary>
+    public enum RecordingStatus
+    {
+        Scheduled,
+        Waiting,
+        Recording,
+        Finished,
+        Stopped,
+        Interrupted,
+        Failed,
+    }
+
     /// <summary>A request to record one programme, as VelneRia sends it.</summary>
     public sealed class RecordingRequest
     {
@@ -66,7 +78,7 @@ namespace DalleRia
 
     /// <summary>
     /// Read-only view sent to VelneRia. It leaves out the stream URL and user agent, and adds a
-    /// computed playability flag and video path.
+    /// computed playability flag, the video path and, while the recording runs, the live playlist path.
     /// </summary>
     public sealed class RecordingInfo
     {
@@ -105,6 +117,8 @@ namespace DalleRia
         [JsonPropertyName("errorMessage")] public string? ErrorMessage { get; }
         [JsonPropertyName("isPlayable")] public bool IsPlayable { get; }
         [JsonPropertyName("videoPath")] public string VideoPath { get; }
+        /// <summary>The live HLS playlist of a running recording once it has a segment; null otherwise.</summary>
+        [JsonPropertyName("livePath")] public string? LivePath { get; init; }
     }
 
     public sealed class RecorderInfo
