@@ -66,7 +66,7 @@ public sealed class RecordingServer
             ComputerName = Environment.MachineName,
         }));
 
-        app.MapGet("/api/recordings", () => JsonResult(manager.Snapshot().Select(r => new RecordingInfo(r)).ToList()));
+        app.MapGet("/api/recordings", () => JsonResult(manager.Snapshot().Select(r => new RecordingInfo(r) { LivePath = manager.LivePath(r) }).ToList()));
 
         app.MapPost("/api/recordings", async (HttpContext context) =>
         {
@@ -83,7 +83,9 @@ public sealed class RecordingServer
             if (request == null) return Error("Invalid request.");
             try
             {
-                return JsonResult(new RecordingInfo(manager.Schedule(request)), StatusCodes.Status201Created);
+                var recording = manager.Schedule(request);
+                return JsonResult(new RecordingInfo(recording) { LivePath = manager.LivePath(recording) },
+                                  StatusCodes.Status201Created);
             }
             catch (RecorderException ex)
             {
@@ -111,7 +113,8 @@ public sealed class RecordingServer
             if (request == null) return Error("Invalid request.");
             try
             {
-                return JsonResult(new RecordingInfo(manager.Extend(guid, request.Minutes)));
+                var recording = manager.Extend(guid, request.Minutes);
+                return JsonResult(new RecordingInfo(recording) { LivePath = manager.LivePath(recording) });
             }
             catch (RecorderException ex)
             {
