@@ -33,6 +33,7 @@ public sealed class StreamRecorder
     private readonly LiveSegmenter _segmenter = new();
     private DateTimeOffset _end;
     private DateTime _lastData;
+    private long _bytes, _reportedBytes;
     private RecorderOutcome? _cancelledFor;
     private FileStream? _file;
 
@@ -78,14 +79,19 @@ public sealed class StreamRecorder
         _cancel.Cancel();
     }
 
-    /// <summary>Ends the recording when its end time passes or the stream stalls.</summary>
+    /// <summary>
+    /// Reports progress at most once a second, and ends the recording when its end time passes or
+    /// the stream stalls.
+    /// </summary>
     private async Task WatchAsync()
     {
         while (!_cancel.IsCancellationRequested)
         {
             DateTimeOffset end;
             DateTime lastData;
-            lock (_gate) (end, lastData) = (_end, _lastData);
+            long bytes;
+            lock (_gate) (end, lastData, bytes) = (_end, _lastData, _bytes);
+            if (bytes != _reportedBytes) Progress?.Invoke(_reportedBytes = bytes);
             if (DateTimeOffset.Now >= end) Cancel(new RecorderOutcome(RecorderOutcomeKind.Finished));
             else if (DateTime.UtcNow - lastData >= StallTimeout)
                 Cancel(new RecorderOutcome(RecorderOutcomeKind.Failed, "The stream stopped sending data."));
@@ -116,7 +122,6 @@ public sealed class StreamRecorder
             {
                 await using var body = await response.Content.ReadAsStreamAsync(_cancel.Token);
                 var buffer = new byte[64 * 1024];
-                var lastProgress = DateTime.MinValue;
                 int read;
                 while ((read = await body.ReadAsync(buffer, _cancel.Token)) > 0)
                 {
@@ -125,13 +130,8 @@ public sealed class StreamRecorder
                     // Segments are cut only after their bytes are in the file.
                     lock (_gate)
                     {
-                        _lastData = DateTime.UtcNow;
+                        (_lastData, _bytes) = (DateTime.UtcNow, bytes);
                         _segmenter.Feed(buffer.AsSpan(0, read));
-                    }
-                    if (DateTime.UtcNow - lastProgress >= TimeSpan.FromSeconds(1))
-                    {
-                        lastProgress = DateTime.UtcNow;
-                        Progress?.Invoke(bytes);
                     }
                 }
                 DateTimeOffset end;
@@ -258,7 +258,8 @@ public sealed class StreamRecorder
                 return;
             }
             var duration = _time - _segmentTime;
-            if (duration <= 0 || duration + _keyframeInterval <= LiveSegmentMaxLength.TotalSeconds) return;
+            // The slack keeps clock jitter from deciding between two cuts when a keyframe lands on the limit.
+            if (duration <= 0 || duration + _keyframeInterval < LiveSegmentMaxLength.TotalSeconds - 0.05) return;
             Segments.Add(new LiveSegment(_segmentStart, offset - _segmentStart, duration));
             (_segmentStart, _segmentTime) = (offset, _time);
         }
