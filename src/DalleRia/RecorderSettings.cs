@@ -63,6 +63,8 @@ public static class RecorderSettings
             var address = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(n => n.OperationalStatus == OperationalStatus.Up
                             && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                // An adapter with a gateway is the LAN; others may be virtual or host-only.
+                .OrderByDescending(n => n.GetIPProperties().GatewayAddresses.Count > 0)
                 .SelectMany(n => n.GetIPProperties().UnicastAddresses)
                 .Select(u => u.Address)
                 .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !System.Net.IPAddress.IsLoopback(a));
