@@ -39,14 +39,17 @@ public sealed class StreamRecorderTests : IAsyncLifetime
         var (segments, ended) = recorder.LiveIndex();
         Assert.True(ended);
         Assert.True(segments.Count >= 2);
-        // Contiguous from the first keyframe to the end of the file, each starting at a keyframe:
-        // a packet whose adaptation field has the random-access flag.
+        // Contiguous from the first keyframe to the end of the file, each starting at a keyframe: a
+        // packet whose adaptation field has the random-access flag and that starts a video PES (the
+        // sample's audio packets carry the flag too).
         Assert.Equal(FakeProvider.Sample.Length, segments[^1].Offset + segments[^1].Length);
         for (var i = 0; i < segments.Count; i++)
         {
             var at = (int)segments[i].Offset;
+            var pes = at + 5 + FakeProvider.Sample[at + 4];
             Assert.True(FakeProvider.Sample[at] == 0x47 && (FakeProvider.Sample[at + 3] & 0x20) != 0
-                        && (FakeProvider.Sample[at + 5] & 0x40) != 0, $"segment {i} starts at a keyframe");
+                        && (FakeProvider.Sample[at + 5] & 0x40) != 0 && (FakeProvider.Sample[pes + 3] & 0xF0) == 0xE0,
+                        $"segment {i} starts at a keyframe");
             if (i > 0) Assert.Equal(segments[i - 1].Offset + segments[i - 1].Length, segments[i].Offset);
             Assert.InRange(segments[i].Duration, 0.5, StreamRecorder.LiveSegmentMaxLength.TotalSeconds);
         }
