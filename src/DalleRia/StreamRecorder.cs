@@ -107,7 +107,6 @@ public sealed class StreamRecorder
     private async Task RecordAsync()
     {
         RecorderOutcome outcome;
-        long bytes = 0;
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, _url);
@@ -126,11 +125,11 @@ public sealed class StreamRecorder
                 while ((read = await body.ReadAsync(buffer, _cancel.Token)) > 0)
                 {
                     await _file!.WriteAsync(buffer.AsMemory(0, read));
-                    bytes += read;
                     // Segments are cut only after their bytes are in the file.
                     lock (_gate)
                     {
-                        (_lastData, _bytes) = (DateTime.UtcNow, bytes);
+                        _lastData = DateTime.UtcNow;
+                        _bytes += read;
                         _segmenter.Feed(buffer.AsSpan(0, read));
                     }
                 }
@@ -150,7 +149,12 @@ public sealed class StreamRecorder
 
         Cancel(outcome); // ends the watch
         await _file!.DisposeAsync();
-        lock (_gate) _segmenter.Finish();
+        long bytes;
+        lock (_gate)
+        {
+            _segmenter.Finish();
+            bytes = _bytes;
+        }
         Finished?.Invoke(outcome, bytes);
     }
 
@@ -203,7 +207,6 @@ public sealed class StreamRecorder
         {
             if (_segmentStart >= 0 && _offset > _segmentStart)
                 Segments.Add(new LiveSegment(_segmentStart, _offset - _segmentStart, _time - _segmentTime));
-            _segmentStart = -1;
             Ended = true;
         }
 
