@@ -18,6 +18,8 @@ public static class RecorderSettings
     private static readonly object Gate = new();
     private static readonly string SettingsPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ProgramName, "settings.json");
+    private static readonly string DefaultRecordingsFolder = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), ProgramName);
     private static readonly Stored Values = Load();
 
     /// <summary>How much earlier than the programme a recording starts.</summary>
@@ -28,8 +30,7 @@ public static class RecorderSettings
 
     public static string RecordingsFolder
     {
-        get { lock (Gate) return Values.RecordingsFolder ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), ProgramName); }
+        get { lock (Gate) return Values.RecordingsFolder ?? DefaultRecordingsFolder; }
         set { lock (Gate) { Values.RecordingsFolder = value; Save(); } }
     }
 
