@@ -34,13 +34,16 @@ public sealed class ApiTests : IAsyncLifetime
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
-    private static Task<JsonElement> UntilListedAsync(string id, Func<JsonElement, bool> condition) =>
-        TestEnvironment.Until<JsonElement?>(async () =>
+    private static async Task<JsonElement> UntilListedAsync(string id, Func<JsonElement, bool> condition)
+    {
+        var listed = await TestEnvironment.Until<JsonElement?>(async () =>
         {
             var list = await Client.GetFromJsonAsync<JsonElement[]>("/api/recordings");
             return list!.FirstOrDefault(r => r.GetProperty("id").GetString() == id) is { ValueKind: JsonValueKind.Object } item
                    && condition(item) ? item : null;
-        }).ContinueWith(t => t.Result!.Value);
+        });
+        return listed!.Value;
+    }
 
     [Fact]
     public async Task ScheduledRecordingRecordsAndPlaysWhileRunning()
