@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -13,7 +14,21 @@ namespace DalleRia.Tests;
 /// </summary>
 public sealed class FakeProvider : IAsyncDisposable
 {
-    public static readonly byte[] Sample = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "pattern-h264.ts"));
+    /// <summary>About 13 s of a 160x90 test pattern at 10 fps, H.264 with a keyframe every second and a tone as AAC, in MPEG-TS.</summary>
+    public static readonly byte[] Sample = MakeSample();
+
+    private static byte[] MakeSample()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("dalleria-sample-").FullName, "pattern-h264.ts");
+        using var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg",
+            "-hide_banner -loglevel error -f lavfi -i testsrc2=size=160x90:rate=10 -f lavfi -i sine=frequency=440:sample_rate=16000 " +
+            $"-t 12 -c:v libx264 -preset ultrafast -g 10 -pix_fmt yuv420p -c:a aac -ac 1 -f mpegts \"{path}\"")
+        { RedirectStandardError = true })!;
+        var error = ffmpeg.StandardError.ReadToEnd();
+        ffmpeg.WaitForExit();
+        if (ffmpeg.ExitCode != 0) throw new InvalidOperationException($"ffmpeg could not make the sample stream: {error}");
+        return File.ReadAllBytes(path);
+    }
 
     private readonly WebApplication _app;
     private readonly ConcurrentDictionary<string, int> _open = new();
@@ -23,6 +38,7 @@ public sealed class FakeProvider : IAsyncDisposable
 
     private FakeProvider()
     {
+        var sample = Sample; // made here, so that a failed ffmpeg run fails the test that starts the provider
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
@@ -37,7 +53,7 @@ public sealed class FakeProvider : IAsyncDisposable
             _open.AddOrUpdate(username, 1, (_, n) => n + 1);
             try
             {
-                await context.Response.Body.WriteAsync(Sample, context.RequestAborted);
+                await context.Response.Body.WriteAsync(sample, context.RequestAborted);
                 await context.Response.Body.FlushAsync(context.RequestAborted);
                 if (stream == "hold.ts") await Task.Delay(Timeout.Infinite, context.RequestAborted);
             }
