@@ -14,7 +14,7 @@ namespace DalleRia.Tests;
 /// </summary>
 public sealed class FakeProvider : IAsyncDisposable
 {
-    /// <summary>About 13 s of a 160x90 test pattern at 10 fps, H.264 with a keyframe every second and a tone as AAC, in MPEG-TS.</summary>
+    /// <summary>12 s of a 160x90 test pattern at 10 fps, H.264 with a keyframe every second and a tone as AAC, in MPEG-TS.</summary>
     public static readonly byte[] Sample = MakeSample();
 
     private static byte[] MakeSample()
