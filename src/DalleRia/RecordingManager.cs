@@ -53,7 +53,8 @@ public sealed class RecordingManager : IDisposable
         SyncWakeTimers();
     }
 
-    public string Folder => RecorderSettings.RecordingsFolder;
+    /// <summary>The folder whose index is loaded; it follows the setting at each load.</summary>
+    public string Folder { get; private set; } = "";
     private string IndexPath => Path.Combine(Folder, "recordings.json");
     public string FilePath(Recording recording) => Path.Combine(Folder, recording.FileName);
 
@@ -492,6 +493,7 @@ public sealed class RecordingManager : IDisposable
             _recorders.Clear();
             _liveIndexes.Clear();
             Load();
+            SyncWakeTimersLocked();
             UpdateSleepGuardLocked();
         }
         Changed?.Invoke();
@@ -504,6 +506,7 @@ public sealed class RecordingManager : IDisposable
         {
             // Cleared first, so an unreadable index leaves an empty list.
             _recordings.Clear();
+            Folder = RecorderSettings.RecordingsFolder;
             try
             {
                 if (File.Exists(IndexPath))

@@ -75,7 +75,7 @@ public sealed class RecordingManagerTests
     }
 
     [Fact]
-    public void ANewFolderLoadsItsIndexAndMarksCutOffRecordingsInterrupted()
+    public async Task ANewFolderLoadsItsIndexAndMarksCutOffRecordingsInterrupted()
     {
         var previous = RecorderSettings.RecordingsFolder;
         var folder = Directory.CreateTempSubdirectory("dalleria-folder-").FullName;
@@ -84,19 +84,36 @@ public sealed class RecordingManagerTests
         File.WriteAllText(Path.Combine(folder, "recordings.json"), $$"""
             [{"id":"{{id}}","title":"Cut","fileName":"cut.ts","status":"recording","bytes":5,
               "programStart":"2026-01-01T20:00:00Z","programEnd":"2026-01-01T21:00:00Z",
-              "startDate":"2026-01-01T19:58:00Z","endDate":"2026-01-01T21:10:00Z"}]
+              "startDate":"2026-01-01T19:58:00Z","endDate":"2026-01-01T21:10:00Z"},
+             {"id":"{{Guid.NewGuid()}}","title":"Later","fileName":"later.ts","status":"scheduled",
+              "programStart":"2030-01-01T20:00:00Z","programEnd":"2030-01-01T21:00:00Z",
+              "startDate":"2030-01-01T19:58:00Z","endDate":"2030-01-01T21:10:00Z"}]
             """);
+        await using var provider = await FakeProvider.StartAsync();
+        var running = Manager.Schedule(Request(provider.Link("free", "hold")));
+        await UntilStatus(running.Id, RecordingStatus.Recording);
         try
         {
+            RecorderSettings.WakeEnabled = true;
             RecorderSettings.RecordingsFolder = folder;
+            // A recording that ends just as the folder changes is saved into the folder it was in.
+            Manager.Stop(running.Id);
+            await UntilStatus(running.Id, RecordingStatus.Stopped);
             Manager.FolderDidChange();
             var loaded = Manager.Find(id)!;
             Assert.Equal((RecordingStatus.Interrupted, 376L, true), (loaded.Status, loaded.Bytes, loaded.IsPlayable));
+            // The wake timer follows the new folder's schedule.
+            var timer = TestEnvironment.Field<IntPtr>(TestEnvironment.Field<WakeTimers>(Manager, "_wakeTimers"), "_timer");
+            Assert.Equal(1, TestEnvironment.StubTimerState(timer, out var due));
+            Assert.Equal(DateTimeOffset.Parse("2030-01-01T19:57:00Z").ToFileTime(), due);
         }
         finally
         {
+            RecorderSettings.WakeEnabled = false;
             RecorderSettings.RecordingsFolder = previous;
             Manager.FolderDidChange();
         }
+        Assert.Equal(RecordingStatus.Stopped, Manager.Find(running.Id)!.Status);
+        Manager.Delete(running.Id);
     }
 }
