@@ -21,6 +21,7 @@ public sealed class RecordingServer
     public async Task StartAsync()
     {
         if (_app != null) return;
+        WebApplication? app = null;
         try
         {
             var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions
@@ -29,7 +30,7 @@ public sealed class RecordingServer
             });
             builder.Logging.ClearProviders();
             builder.WebHost.ConfigureKestrel(options => options.ListenAnyIP(8642));
-            var app = builder.Build();
+            app = builder.Build();
             Map(app);
             await app.StartAsync();
             _app = app;
@@ -37,6 +38,7 @@ public sealed class RecordingServer
         }
         catch (Exception ex)
         {
+            if (app != null) await app.DisposeAsync();
             StartError = $"Port {8642} is not available: {ex.Message}";
         }
     }
