@@ -39,7 +39,7 @@ public sealed class RecordingServer
         catch (Exception ex)
         {
             if (app != null) await app.DisposeAsync();
-            StartError = $"Port {8642} is not available: {ex.Message}";
+            StartError = $"Port 8642 is not available: {ex.Message}";
         }
     }
 
@@ -136,7 +136,7 @@ public sealed class RecordingServer
                 Keyframe? keyframe = Guid.TryParse(name, out var frameId)
                     ? await RecordingFrames.Shared.LoadAsync(frameId) : null;
                 return keyframe == null
-                    ? (IResult)Results.NotFound()
+                    ? Results.NotFound()
                     : Results.Bytes(keyframe.Data, keyframe.ContentType);
             }
             if (file.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase))
