@@ -365,7 +365,7 @@ public sealed class RecordingManager : IDisposable
         }
         // A path is offered only once a segment exists. The upper-case "D" id matches the route
         // that LivePlaylist serves.
-        return rec.LiveIndex().Item1.Count > 0 ? "/recordings/" + recording.Id.ToString("D").ToUpperInvariant() + ".m3u8" : null;
+        return rec.LiveIndex().Segments.Count > 0 ? "/recordings/" + recording.Id.ToString("D").ToUpperInvariant() + ".m3u8" : null;
     }
 
     /// <summary>HLS over the single recording file: byte-ranges into it, so nothing extra is written to disk.</summary>

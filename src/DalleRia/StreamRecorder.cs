@@ -68,7 +68,7 @@ public sealed class StreamRecorder
     }
 
     /// <summary>The complete segments so far, and whether recording has ended. Safe from any thread.</summary>
-    public (List<LiveSegment>, bool) LiveIndex()
+    public (List<LiveSegment> Segments, bool Ended) LiveIndex()
     {
         lock (_gate) return (_segmenter.Segments.ToList(), _segmenter.Ended);
     }
