@@ -260,7 +260,7 @@ public static class KeyframeExtractor
                 int infoLength = ((section[i + 3] & 0x0F) << 8) | section[i + 4];
                 KeyframeCodec? codec = streamType switch
                 {
-                    0x1B => KeyframeCodec.H264, // AVC video
+                    0x1B => KeyframeCodec.H264,       // AVC video
                     0x24 => KeyframeCodec.Hevc,       // HEVC video
                     _ => null,
                 };
